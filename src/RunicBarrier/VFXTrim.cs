@@ -148,7 +148,7 @@ namespace RunicBarrier
         /// A missing status clears all so the caller retries. A status that exists with no FXPrefab
         /// returns null and leaves all set, because retrying cannot make the prefab appear.
         /// </summary>
-        private static Transform ResolveFX(string identifier, ref bool all)
+        internal static Transform ResolveFX(string identifier, ref bool all)
         {
             StatusEffect se = ResourcesPrefabManager.Instance.GetStatusEffectPrefab(identifier);
             if (se == null)
@@ -259,7 +259,7 @@ namespace RunicBarrier
         /// Multiplies the continuous rate and each burst's min and max counts by scale. With a
         /// scale of 0.4, a rate of 50 becomes 20 and a burst of 10 becomes 4.
         /// </summary>
-        private static string ThinEmission(ParticleSystem ps, float scale)
+        internal static string ThinEmission(ParticleSystem ps, float scale)
         {
             ParticleSystem.EmissionModule em = ps.emission;
             float rate = em.rateOverTimeMultiplier;
