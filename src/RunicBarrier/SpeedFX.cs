@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace RunicBarrier
@@ -12,74 +10,14 @@ namespace RunicBarrier
     internal static class SpeedFX
     {
         private const ParticleSystemSimulationSpace SPACE = ParticleSystemSimulationSpace.World;
-        private const int MAX_ATTEMPTS = 15;
-        private static readonly string[] Statuses = { RunicSpeed.BASIC, RunicSpeed.AMPLIFIED };
-        private static readonly HashSet<string> _rewritten = new HashSet<string>();
+        private static readonly StatusFXRewrite Setup = new StatusFXRewrite("SpeedFX",
+            new[] { RunicSpeed.BASIC, RunicSpeed.AMPLIFIED }, root => SetSpace(root, SPACE),
+            "speed fx, particles in " + SPACE + " space:",
+            "a Runic Speed status never resolved; its FX keeps the prefab's space.");
 
-        private static bool _done;
-        private static int _attempts;
-        private static bool _gaveUp;
-        private static string _report = "";
-
-        /// <summary>
-        /// VFXTrim's rules: called until every status resolves; stops for good after a full
-        /// success, after any exception, or after MAX_ATTEMPTS calls that left a status unresolved.
-        /// </summary>
         internal static void TryOnce()
         {
-            if (_done || _gaveUp)
-            {
-                return;
-            }
-            _attempts++;
-
-            try
-            {
-                _done = DoStatuses();
-            }
-            catch (Exception e)
-            {
-                RunicBarrierPlugin.Log.LogError("[SpeedFX] threw: " + e);
-                _gaveUp = true;
-                return;
-            }
-
-            if (!_done && _attempts >= MAX_ATTEMPTS)
-            {
-                _gaveUp = true;
-                RunicBarrierPlugin.Log.LogWarning("[SpeedFX] gave up after " + _attempts
-                    + " attempts - a Runic Speed status never resolved; its FX keeps the prefab's space." + _report);
-            }
-        }
-
-        private static bool DoStatuses()
-        {
-            if (ResourcesPrefabManager.Instance == null)
-            {
-                return false;
-            }
-            bool all = true;
-            for (int i = 0; i < Statuses.Length; i++)
-            {
-                if (_rewritten.Contains(Statuses[i]))
-                {
-                    continue;
-                }
-                // A missing status clears all; one with no FXPrefab is logged there and does not
-                // block.
-                Transform root = VFXTrim.ResolveFX(Statuses[i], ref all);
-                if (root)
-                {
-                    _report += "\n    status '" + Statuses[i] + "': root '" + root.name + "'" + SetSpace(root, SPACE);
-                    _rewritten.Add(Statuses[i]);
-                }
-            }
-            if (all)
-            {
-                RunicBarrierPlugin.Log.LogMessage("[SpeedFX] speed fx, particles in " + SPACE + " space:"
-                    + (_report.Length > 0 ? _report : " no status had an FX prefab"));
-            }
-            return all;
+            Setup.TryOnce();
         }
 
         // Every particle system under root, inactive ones included, simulated in space. Shared
