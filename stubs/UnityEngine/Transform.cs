@@ -101,7 +101,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = Step;
-            Time.time += Step;
+            Time.time = Time.frameCount * Step;
             MonoBehaviour[] live = MonoBehaviour.s_Live.ToArray();
             foreach (MonoBehaviour b in live)
                 if (b && b.isActiveAndEnabled && !b.m_Started) { b.m_Started = true; b.Send(1); }
@@ -116,11 +116,7 @@ namespace UnityEngine
 
         public static void Frames(int n) { for (int i = 0; i < n; i++) Tick(); }
 
-        public static void Run(float seconds)
-        {
-            float end = Time.time + seconds - Step / 2f;
-            while (Time.time < end) Tick();
-        }
+        public static void Run(float seconds) { Frames((int)Math.Round(seconds / Step)); }
     }
 
     public static class Time
