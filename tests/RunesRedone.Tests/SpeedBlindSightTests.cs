@@ -186,10 +186,10 @@ namespace RunesRedone.Tests
             try
             {
                 int mark = PluginFixture.Mark();
-                // 0.5 a tick times 1 + 0.5 / 2 = 0.625: 160 ticks to 100.
+                // 0.5 a tick times 1 + 0.5 / 2 = 0.625: 160 ticks to 100, each 0.1 s or a frame more.
                 FrameLoop.Run(15f);
                 Assert.False(Has(foe, Blinded));
-                FrameLoop.Run(2f);
+                FrameLoop.Run(5f);
                 Assert.True(Has(foe, Blinded));
                 Assert.Contains("[RunicBlind] Gloom blinded by buildup after", PluginFixture.Log(mark));
                 Assert.Contains("(2 lanterns, x1.25)", PluginFixture.Log(mark));
