@@ -124,6 +124,9 @@ public class CharacterInventory : MonoBehaviour
 
     public Ammunition GetEquippedAmmunition() { return EquippedAmmo; }
 
+    // Host side: the character picks an item up; it goes to the pouch.
+    public void PickUp(Item _item) { TakeItemToPouch(_item); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeItemToPouch(Item _item)
     {
