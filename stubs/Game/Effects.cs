@@ -146,23 +146,23 @@ public class Projectile : MonoBehaviour
 
     private bool m_firstUpdate;
     private Vector3 m_origin, m_velocity;
-    private float m_endTime;
+    private float m_endTime, m_lifespan;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shoot(Vector3 _pos, Vector3 _dir, float _force, float _lifespan)
     {
         transform.position = m_origin = _pos;
         m_velocity = _dir.normalized * _force;
-        m_endTime = Time.time + _lifespan;
+        m_lifespan = _lifespan;
         m_firstUpdate = true;
     }
 
-    // The first update places the projectile at its origin, later ones fly it until its life ends.
+    // The first update places the projectile at its origin and starts its life, later ones fly it until its life ends.
     private void Update()
     {
+        if (m_firstUpdate) { m_firstUpdate = false; transform.position = m_origin; m_endTime = Time.time + m_lifespan; return; }
         if (m_endTime <= 0f) return;
-        if (m_firstUpdate) { m_firstUpdate = false; transform.position = m_origin; }
-        else transform.position = transform.position + m_velocity * Time.deltaTime;
+        transform.position = transform.position + m_velocity * Time.deltaTime;
         if (Time.time >= m_endTime) { m_endTime = 0f; Destroy(gameObject); }
     }
 }
