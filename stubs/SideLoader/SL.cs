@@ -36,6 +36,23 @@ namespace SideLoader
         }
 
         /// <summary>
+        /// Host side: unregisters a pack by name; the others keep their order.
+        /// </summary>
+        public static void RemovePack(string name)
+        {
+            Dictionary<string, SLPack> kept = new Dictionary<string, SLPack>();
+            foreach (KeyValuePair<string, SLPack> pack in folderPacks)
+            {
+                if (pack.Key != name)
+                {
+                    kept[pack.Key] = pack.Value;
+                }
+            }
+
+            folderPacks = kept;
+        }
+
+        /// <summary>
         /// Host side: applies every template of every pack, pack by pack in order.
         /// </summary>
         public static void LoadPacks()
