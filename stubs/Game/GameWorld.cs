@@ -38,6 +38,8 @@ public static class GameWorld
     {
         GameObject go = new GameObject(name);
         go.transform.position = position;
+        // Players stay across level loads; everything else belongs to its scene.
+        if (!ai) Object.DontDestroyOnLoad(go);
         Character c = go.AddComponent<Character>();
         c.Name = name;
         c.UID = new UID("c" + (++s_nextCharacter).ToString("D11"));
