@@ -268,9 +268,6 @@ namespace RunesRedone.Tests
         {
             int mark = PluginFixture.Mark();
             Character p = Spawn("PortalVoyager", X(5600f));
-            // Player characters carry over to the next scene (the fixture's player too, for later tests).
-            Object.DontDestroyOnLoad(p.gameObject);
-            Object.DontDestroyOnLoad(_fixture.Player.gameObject);
             Cast(p, X(5600f), X(5610f));
             StepOn(p, X(5600f));
             FrameLoop.Run(3.1f);
