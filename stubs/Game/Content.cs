@@ -112,9 +112,14 @@ public static class Content
         AddStatus(r, "RunicBarrier", BarrierFX("RunicBarrierFX"), 0f);
         AddStatus(r, "RunicBarrierAmplified", BarrierFX("RunicBarrierAmplifiedFX"), 0f);
         Transform over = PS("RunicOverchargeFX", null).transform;
-        ParticleSystem.ShapeModule cyl = PS("Cyl", over).shape;
+        ParticleSystem streaks = PS("Cyl", over);
+        ParticleSystem.ShapeModule cyl = streaks.shape;
         cyl.radius = 0.6f;
-        PS("Ember", over);
+        streaks.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+        ParticleSystem.MainModule late = streaks.main;
+        late.startDelay = 0.2f;
+        ParticleSystem.MainModule glow = PS("Ember", over).main;
+        glow.startColor = new Color(1f, 0.55f, 0.2f, 1f);
         PS("Flare", over);
         AddStatus(r, "RunicOvercharge", over, 0f);
         foreach (string id in new[] { "RunicSpeed", "RunicSpeedAmplified", "RunicStealth", "RunicStealthAmplified", "RunicTouch", "RunicTouchAmplified" })
@@ -193,7 +198,10 @@ public static class Content
         Transform root = PS(name, null).transform;
         PS("SphereSmoke", root);
         PS("Cyl", root);
-        ParticleSystem.EmissionModule ember = PS("Ember", root).emission;
+        ParticleSystem embers = PS("Ember", root);
+        ParticleSystem.MainModule glow = embers.main;
+        glow.startColor = new Color(1f, 0.55f, 0.2f, 1f);
+        ParticleSystem.EmissionModule ember = embers.emission;
         ember.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)30) });
         return root;
     }

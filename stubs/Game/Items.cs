@@ -46,7 +46,16 @@ public class Item : EffectSynchronizer
     }
 }
 
-public class Weapon : Item { }
+public class Weapon : Item
+{
+    // An imbue takes hold: the weapon's visual in the world takes the imbue's particles.
+    public ImbueStack Imbue()
+    {
+        ImbueStack stack = new ImbueStack();
+        if (CurrentVisual) CurrentVisual.AddImbueFX(stack, this);
+        return stack;
+    }
+}
 
 public class ProjectileWeapon : Weapon
 {

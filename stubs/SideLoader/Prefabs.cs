@@ -65,7 +65,8 @@ namespace SideLoader
             {
                 case SL_PlayVFX.VFXPrefabs.Area_Amplified:
                     PS("Glow", root.transform);
-                    PS("Runes", PS("Cloud", root.transform).transform);
+                    ParticleSystem.MainModule green = PS("Runes", PS("Cloud", root.transform).transform).main;
+                    green.startColor = new Color(0.2f, 1f, 0.4f, 1f);
                     break;
                 case SL_PlayVFX.VFXPrefabs.VFXRuneDeez:
                     ParticleSystem.MainModule rune = PS("SingularRune", Node("Runes", root.transform).transform).main;

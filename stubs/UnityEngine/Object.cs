@@ -205,6 +205,9 @@ namespace UnityEngine
                         foreach (DictionaryEntry e in dict) copy[Mapped(e.Key, map)] = Mapped(e.Value, map);
                         f.SetValue(c, copy);
                     }
+                    // and its own sets, as a fresh copy would have
+                    else if (v != null && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(HashSet<>))
+                        f.SetValue(c, Activator.CreateInstance(v.GetType(), v));
                 }
         }
 
