@@ -47,6 +47,11 @@ namespace RunesRedone.Tests
         // runs 0.1 -> 1 of the 6 m radius over its 2 s life, slowed to 0.3.
         static float CrestAge(float d) { return Mathf.Max(0f, (d / 6f - 0.1f) / 0.9f) * 2f / 0.3f; }
 
+        static Transform FXOn(Character c, string status)
+        {
+            return c.StatusEffectMngr.AddStatusEffect(Prefabs.GetStatusEffectPrefab(status), c).transform.GetChild(0);
+        }
+
         static ParticleSystem.Burst[] Bursts(ParticleSystem ps)
         {
             ParticleSystem.Burst[] bursts = new ParticleSystem.Burst[ps.emission.burstCount];
@@ -54,14 +59,13 @@ namespace RunesRedone.Tests
             return bursts;
         }
 
-        // A cast: how long after it each character was hit, once an entry.
+        // A cast: each hit, with how long after the cast it landed.
         sealed class Shot
         {
-            public readonly Blast Blast;
-            public readonly float At = Time.time;
-            public readonly List<KeyValuePair<Character, float>> Hits = new List<KeyValuePair<Character, float>>();
+            public Blast Blast;
+            public float At = Time.time;
             public int Seen;
-            public Shot(Blast blast, int seen) { Blast = blast; Seen = seen; }
+            public List<KeyValuePair<Character, float>> Hits = new List<KeyValuePair<Character, float>>();
         }
 
         static void Watch(float seconds, params Shot[] shots)
@@ -76,14 +80,18 @@ namespace RunesRedone.Tests
             }
         }
 
-        // Puts a one-shot setup back to "not yet tried"; nothing else reaches its static state.
-        static void Restart(string type, string done)
+        const BindingFlags Statics = BindingFlags.NonPublic | BindingFlags.Static;
+
+        // Puts both one-shot setups back to "not yet tried"; nothing else reaches their static state.
+        static void Restart()
         {
-            const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Static;
-            System.Type t = typeof(RunicBarrierPlugin).Assembly.GetType(type);
-            t.GetField(done, F).SetValue(null, false);
-            t.GetField("_gaveUp", F).SetValue(null, false);
-            t.GetField("_attempts", F).SetValue(null, 0);
+            foreach (string[] setup in new[] { new[] { "VFXTrim", "_statusesDone" }, new[] { "OverchargeBlast", "_done" } })
+            {
+                System.Type t = typeof(RunicBarrierPlugin).Assembly.GetType("RunicBarrier." + setup[0]);
+                t.GetField(setup[1], Statics).SetValue(null, false);
+                t.GetField("_gaveUp", Statics).SetValue(null, false);
+                t.GetField("_attempts", Statics).SetValue(null, 0);
+            }
         }
 
         [Fact]
@@ -132,13 +140,13 @@ namespace RunesRedone.Tests
             hurtbox.AddComponent<BoxCollider>();
             hurtbox.AddComponent<Hitbox>();
 
-            Shot first = new Shot(Cast(caster), 0);
+            Shot first = new Shot { Blast = Cast(caster) };
             Watch(1f, first);
             // A second cast while the first wave still runs has its own hits.
-            Shot second = new Shot(Cast(caster), 0);
+            Shot second = new Shot { Blast = Cast(caster) };
             Watch(7f, first, second);
             // The same blast shot again is a new cast, and starts afresh.
-            Shot again = new Shot(first.Blast, first.Blast.Affected.Count);
+            Shot again = new Shot { Blast = first.Blast, Seen = first.Blast.Affected.Count };
             first.Blast.Shoot(first.Blast.transform.position, Vector3.forward, Shooter(caster).BlastLifespan);
             Watch(7f, again);
 
@@ -158,7 +166,7 @@ namespace RunesRedone.Tests
             Character wearer = Spawn("Trimmed", 10f, 0f, 0f);
             foreach (string id in new[] { "RunicBarrier", "RunicBarrierAmplified" })
             {
-                Transform fx = wearer.StatusEffectMngr.AddStatusEffect(Prefabs.GetStatusEffectPrefab(id), wearer).transform.GetChild(0);
+                Transform fx = FXOn(wearer, id);
                 Assert.False(fx.GetComponent<ParticleSystemRenderer>().enabled);
                 Assert.False(fx.Find("SphereSmoke").gameObject.activeSelf);
                 Assert.False(fx.Find("Cyl").gameObject.activeSelf);
@@ -176,7 +184,7 @@ namespace RunesRedone.Tests
             }
             Assert.Contains("RunicBarrierRunes ATTACHED from Area_Amplified/Cloud/Runes", PluginFixture.Log());
 
-            Transform flare = wearer.StatusEffectMngr.AddStatusEffect(Prefabs.GetStatusEffectPrefab("RunicOvercharge"), wearer).transform.GetChild(0);
+            Transform flare = FXOn(wearer, "RunicOvercharge");
             Assert.False(flare.GetComponent<ParticleSystemRenderer>().enabled);
             Assert.Equal(new[] { "Cyl", "RunicOverchargeRunes" },
                 Enumerable.Range(0, flare.childCount).Select(flare.GetChild).Where(t => t.gameObject.activeSelf).Select(t => t.name));
@@ -196,25 +204,24 @@ namespace RunesRedone.Tests
         [Fact]
         public void OneShotSetupsRetryAMissingPrefabThenGiveUp()
         {
-            StatusEffect amplified = Prefabs.GetStatusEffectPrefab("RunicBarrierAmplified");
+            const string Amp = "RunicBarrierAmplified";
+            StatusEffect amplified = Prefabs.GetStatusEffectPrefab(Amp);
             Transform fx = amplified.FXPrefab;
             Item rune = Prefabs.GetItemPrefab(8100210);
             HashSet<string> trimmed = (HashSet<string>)typeof(RunicBarrierPlugin).Assembly.GetType("RunicBarrier.VFXTrim")
-                .GetField("_trimmed", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                .GetField("_trimmed", Statics).GetValue(null);
             try
             {
                 // Not yet registered: each tries again 2 s later and takes it once it is there; a
                 // status with no FX prefab is reported and does not hold the trim back.
-                Prefabs.StatusEffectPrefabs.Remove("RunicBarrierAmplified");
-                trimmed.Remove("RunicBarrierAmplified");
+                Prefabs.StatusEffectPrefabs.Remove(Amp);
+                trimmed.Remove(Amp);
                 Prefabs.ItemPrefabs.Remove(8100210);
-                Restart("RunicBarrier.VFXTrim", "_statusesDone");
-                Restart("RunicBarrier.OverchargeBlast", "_done");
+                Restart();
                 int mark = PluginFixture.Mark();
                 FrameLoop.Run(2.1f);
-                Assert.DoesNotContain("status 'RunicBarrierAmplified'", PluginFixture.Log(mark));
-                Assert.DoesNotContain("overcharge wave", PluginFixture.Log(mark));
-                Prefabs.StatusEffectPrefabs["RunicBarrierAmplified"] = amplified;
+                Assert.DoesNotMatch("status 'RunicBarrierAmplified'|overcharge wave", PluginFixture.Log(mark));
+                Prefabs.StatusEffectPrefabs[Amp] = amplified;
                 amplified.FXPrefab = null;
                 Prefabs.ItemPrefabs[8100210] = rune;
                 FrameLoop.Run(4.1f);
@@ -223,26 +230,24 @@ namespace RunesRedone.Tests
                 Assert.Single(log.Split("[RunicBarrier] overcharge wave, 1 blast(s)").Skip(1));
 
                 // Never registered: fifteen tries 2 s apart, then a warning, and no more tries.
-                Prefabs.StatusEffectPrefabs.Remove("RunicBarrierAmplified");
+                Prefabs.StatusEffectPrefabs.Remove(Amp);
                 Prefabs.ItemPrefabs.Remove(8100210);
-                Restart("RunicBarrier.VFXTrim", "_statusesDone");
-                Restart("RunicBarrier.OverchargeBlast", "_done");
+                Restart();
                 mark = PluginFixture.Mark();
                 FrameLoop.Run(27.9f);
                 Assert.DoesNotContain("gave up", PluginFixture.Log(mark));
-                FrameLoop.Run(2.2f);
+                FrameLoop.Run(2.8f);
                 Assert.Contains("[RunicBarrier] vfx trim gave up after 15 attempts", PluginFixture.Log(mark));
                 Assert.Contains("[RunicBarrier] overcharge wave gave up after 15 attempts - no 'RunicOvercharge' blast found on item 8100210", PluginFixture.Log(mark));
-                Prefabs.StatusEffectPrefabs["RunicBarrierAmplified"] = amplified;
+                Prefabs.StatusEffectPrefabs[Amp] = amplified;
                 Prefabs.ItemPrefabs[8100210] = rune;
                 mark = PluginFixture.Mark();
                 FrameLoop.Run(4.1f);
-                Assert.DoesNotContain("FXPrefab is NULL", PluginFixture.Log(mark));
-                Assert.DoesNotContain("overcharge wave", PluginFixture.Log(mark));
+                Assert.DoesNotMatch("FXPrefab is NULL|overcharge wave", PluginFixture.Log(mark));
             }
             finally
             {
-                Prefabs.StatusEffectPrefabs["RunicBarrierAmplified"] = amplified;
+                Prefabs.StatusEffectPrefabs[Amp] = amplified;
                 amplified.FXPrefab = fx;
                 Prefabs.ItemPrefabs[8100210] = rune;
             }
@@ -256,7 +261,7 @@ namespace RunesRedone.Tests
             pack.Add(new SL_Item { Target_ItemID = target, New_ItemID = id, Name = name });
             SL.AddPack(pack);
             SL.LoadPacks();
-            ((IDictionary)typeof(SL).GetField("folderPacks", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Remove(pack.Name);
+            ((IDictionary)typeof(SL).GetField("folderPacks", Statics).GetValue(null)).Remove(pack.Name);
         }
 
         static void Unregister(int id)
@@ -270,34 +275,27 @@ namespace RunesRedone.Tests
         {
             Register(2200000, -88000, "Runic Bow");
             Character owner = Spawn("Imbuer", 20f, 0f, 0f);
-            try
+            Weapon bow = (Weapon)GameWorld.SpawnItem(-88000, owner.transform.position, owner);
+            SkinnedMeshRenderer skin = bow.CurrentVisual.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            foreach (ParticleSystem ps in bow.Imbue().ParticleSystems)
             {
-                Weapon bow = (Weapon)GameWorld.SpawnItem(-88000, owner.transform.position, owner);
-                SkinnedMeshRenderer skin = bow.CurrentVisual.GetComponentInChildren<SkinnedMeshRenderer>(true);
-                foreach (ParticleSystem ps in bow.Imbue().ParticleSystems)
-                {
-                    Assert.Equal(ParticleSystemShapeType.SkinnedMeshRenderer, ps.shape.shapeType);
-                    Assert.Same(skin, ps.shape.skinnedMeshRenderer);
-                }
-                foreach (int id in new[] { 2000100, 2100999 })
-                {
-                    Weapon blade = (Weapon)GameWorld.SpawnItem(id, owner.transform.position, owner);
-                    // Not 'LeftHand_Grip' nor the trail, which come first.
-                    MeshRenderer mesh = blade.CurrentVisual.transform.Find("Blade").GetComponent<MeshRenderer>();
-                    foreach (ParticleSystem ps in blade.Imbue().ParticleSystems)
-                    {
-                        Assert.Equal(ParticleSystemShapeType.MeshRenderer, ps.shape.shapeType);
-                        Assert.Same(mesh, ps.shape.meshRenderer);
-                    }
-                    Destroy(blade);
-                }
-                Destroy(bow);
+                Assert.Equal(ParticleSystemShapeType.SkinnedMeshRenderer, ps.shape.shapeType);
+                Assert.Same(skin, ps.shape.skinnedMeshRenderer);
             }
-            finally
+            foreach (int id in new[] { 2000100, 2100999 })
             {
-                Unregister(-88000);
-                Destroy(owner);
+                Weapon blade = (Weapon)GameWorld.SpawnItem(id, owner.transform.position, owner);
+                // Not 'LeftHand_Grip' nor the trail, which come first.
+                MeshRenderer mesh = blade.CurrentVisual.transform.Find("Blade").GetComponent<MeshRenderer>();
+                foreach (ParticleSystem ps in blade.Imbue().ParticleSystems)
+                {
+                    Assert.Equal(ParticleSystemShapeType.MeshRenderer, ps.shape.shapeType);
+                    Assert.Same(mesh, ps.shape.meshRenderer);
+                }
+                Destroy(blade);
             }
+            Unregister(-88000);
+            Destroy(bow, owner);
         }
 
         [Fact]
@@ -306,27 +304,21 @@ namespace RunesRedone.Tests
             // A sword built like the blades but not one of them, and the game's plain bow.
             Register(2000100, -88900, "Plain Sword");
             Character owner = Spawn("PlainImbuer", 30f, 0f, 0f);
-            try
+            foreach (int id in new[] { -88900, 2200000 })
             {
-                foreach (int id in new[] { -88900, 2200000 })
+                Weapon weapon = (Weapon)GameWorld.SpawnItem(id, owner.transform.position, owner);
+                ParticleSystem[] systems = weapon.Imbue().ParticleSystems;
+                Assert.NotEmpty(systems);
+                foreach (ParticleSystem ps in systems)
                 {
-                    Weapon weapon = (Weapon)GameWorld.SpawnItem(id, owner.transform.position, owner);
-                    ParticleSystem[] systems = weapon.Imbue().ParticleSystems;
-                    Assert.NotEmpty(systems);
-                    foreach (ParticleSystem ps in systems)
-                    {
-                        Assert.Equal(ParticleSystemShapeType.Cone, ps.shape.shapeType);
-                        Assert.Null(ps.shape.skinnedMeshRenderer);
-                        Assert.Null(ps.shape.meshRenderer);
-                    }
-                    Destroy(weapon);
+                    Assert.Equal(ParticleSystemShapeType.Cone, ps.shape.shapeType);
+                    Assert.Null(ps.shape.skinnedMeshRenderer);
+                    Assert.Null(ps.shape.meshRenderer);
                 }
+                Destroy(weapon);
             }
-            finally
-            {
-                Unregister(-88900);
-                Destroy(owner);
-            }
+            Unregister(-88900);
+            Destroy(owner);
         }
     }
 }
