@@ -322,8 +322,6 @@ namespace UnityEngine
             if (c.Step()) m_Coroutines.Add(c);
             return c;
         }
-
-        public void StopAllCoroutines() { m_Coroutines.Clear(); }
     }
 
     public sealed class Coroutine

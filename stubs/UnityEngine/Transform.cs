@@ -74,7 +74,6 @@ namespace UnityEngine
             m_Parent.m_Children.Insert(Math.Max(0, Math.Min(index, m_Parent.m_Children.Count)), this);
         }
 
-        public int GetSiblingIndex() { return m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this); }
         public Transform GetChild(int index) { return m_Children[index]; }
 
         public Transform Find(string path)
@@ -128,11 +127,10 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random s_Random = new System.Random();
+        static readonly System.Random s_Random = new System.Random();
         public static float value { get { return (float)s_Random.NextDouble(); } }
         public static int Range(int min, int max) { return max <= min ? min : s_Random.Next(min, max); }
         public static float Range(float min, float max) { return min + (max - min) * value; }
-        public static void InitState(int seed) { s_Random = new System.Random(seed); }
     }
 
     public static class Mathf
