@@ -75,7 +75,7 @@ public class DeployableTrap : Item
 
 public class WeaponLoadout : MonoBehaviour
 {
-    internal ItemVisual m_loadedVisual;
+    internal ItemVisual m_loadedVisual = null; // what the loaded arrow shows; nothing here loads one
     internal int m_loadedItemID = -1;
 }
 

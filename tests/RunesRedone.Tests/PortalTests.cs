@@ -13,10 +13,9 @@ namespace RunesRedone.Tests
     [Collection("Plugins")]
     public class PortalTests : IDisposable
     {
-        readonly PluginFixture _fixture;
         readonly List<Character> _made = new List<Character>();
 
-        public PortalTests(PluginFixture fixture) { _fixture = fixture; }
+        public PortalTests(PluginFixture fixture) { }
 
         // Statuses off first so the pads come down, then the characters go.
         public void Dispose()
