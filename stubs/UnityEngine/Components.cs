@@ -72,7 +72,7 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) { m_Block = new Dictionary<string, Color>(properties.m_Colors); }
 
-        internal override void OnCloned() { m_Instance = null; m_Block = new Dictionary<string, Color>(m_Block); }
+        internal override void OnCloned() { m_Instance = null; }
     }
 
     public class MeshRenderer : Renderer { }
