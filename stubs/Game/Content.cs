@@ -85,11 +85,16 @@ public static class Content
         ParticleSystem.SizeOverLifetimeModule size = fire.sizeOverLifetime;
         size.enabled = true;
         size.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0.1f), new Keyframe(1f, 1f)));
-        AddShooter(rune.transform, "RunicOvercharge", wave);
+        AddShooter<ShootBlast>(rune.transform, "RunicOvercharge").BaseBlast = wave;
         Blast flash = Node("RunicFlashBlast", null).AddComponent<Blast>();
         flash.Radius = 1.5f;
         PS("Orb", flash.transform);
-        AddShooter(rune.transform, "RunicFlash", flash);
+        AddShooter<ShootBlast>(rune.transform, "RunicFlash").BaseBlast = flash;
+
+        // The sight-checked rune shooters, each with a plain bolt.
+        Projectile bolt = Node("RuneBolt", null).AddComponent<Projectile>();
+        AddShooter<ShootProjectile>(AddItem<Item>(r, 8100220, "Missile Rune", null).transform, "RunicMissiles").BaseProjectile = bolt;
+        AddShooter<ShootProjectile>(AddItem<Item>(r, 8100230, "Cursed Orb Rune", null).transform, "RunicCursedOrbs").BaseProjectile = bolt;
 
         Item fal = AddItem<Item>(r, 8100240, "Fal Rune", null);
         Node("Summon", fal.transform).AddComponent<Summon>().SummonedItemID = 8000001;
@@ -174,10 +179,9 @@ public static class Content
         return s;
     }
 
-    private static void AddShooter(Transform item, string branch, Blast blast)
+    private static T AddShooter<T>(Transform item, string branch) where T : Shooter
     {
-        ShootBlast shooter = Node("Shooter", Node(branch, item).transform).AddComponent<ShootBlast>();
-        shooter.BaseBlast = blast;
+        return Node("Shooter", Node(branch, item).transform).AddComponent<T>();
     }
 
     private static Transform Blade(string name)

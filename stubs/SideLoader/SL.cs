@@ -1,6 +1,8 @@
 // Stand-in for the SideLoader framework's entry class: its packs, their loading and its three events.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using SideLoader.Model;
 
 namespace SideLoader
@@ -53,10 +55,37 @@ namespace SideLoader
         }
 
         /// <summary>
-        /// Host side: applies every template of every pack, pack by pack in order.
+        /// Host side: registers each folder of the plug-ins folder (the program's) that holds a
+        /// SideLoader folder and is not held yet as a pack of that name, with the SL_Item templates
+        /// of its SideLoader/Items XML files; then applies every template of every pack, pack by
+        /// pack in order.
         /// </summary>
         public static void LoadPacks()
         {
+            string[] folders = Directory.GetDirectories(AppContext.BaseDirectory);
+            Array.Sort(folders, StringComparer.Ordinal);
+            foreach (string folder in folders)
+            {
+                string name = Path.GetFileName(folder), items = Path.Combine(folder, "SideLoader", "Items");
+                if (folderPacks.ContainsKey(name) || !Directory.Exists(Path.Combine(folder, "SideLoader")))
+                {
+                    continue;
+                }
+
+                SLPack pack = new SLPack(name);
+                string[] files = Directory.Exists(items) ? Directory.GetFiles(items, "*.xml") : new string[0];
+                Array.Sort(files, StringComparer.Ordinal);
+                foreach (string file in files)
+                {
+                    using (FileStream xml = File.OpenRead(file))
+                    {
+                        pack.Add((SL_Item)new XmlSerializer(typeof(SL_Item)).Deserialize(xml));
+                    }
+                }
+
+                folderPacks[name] = pack;
+            }
+
             BeforePacksLoaded?.Invoke();
             foreach (SLPack pack in folderPacks.Values)
             {

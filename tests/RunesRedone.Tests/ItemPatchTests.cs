@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using SideLoader;
-using SideLoader.Model;
 using UnityEngine;
 using Xunit;
 
@@ -27,17 +25,7 @@ namespace RunesRedone.Tests
         int _next;
         bool _joined;
 
-        public ItemPatchTests(PluginFixture fixture)
-        {
-            // The Runic Arrow comes from the mod's own pack: a clone of the plain arrow.
-            if (!ResourcesPrefabManager.Instance.GetItemPrefab(RUNIC_ARROW))
-            {
-                SLPack pack = new SLPack("Prirabex-Runes_Redone");
-                pack.Add(new SL_Item { Target_ItemID = ARROW, New_ItemID = RUNIC_ARROW, Name = "Runic Arrow" });
-                SL.AddPack(pack);
-                SL.LoadPacks();
-            }
-        }
+        public ItemPatchTests(PluginFixture fixture) { }
 
         public void Dispose()
         {

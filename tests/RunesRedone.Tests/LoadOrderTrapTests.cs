@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using SideLoader;
 using SideLoader.Model;
@@ -21,11 +24,14 @@ namespace RunesRedone.Tests
 
         public LoadOrderTrapTests(PluginFixture fixture) { }
 
+        static string PackFolder { get { return Path.Combine(System.AppContext.BaseDirectory, PACK); } }
+
         // Job 6: the mod's in-place edits, applied first by SideLoader, stand after the other pack's.
         [Fact]
         public void LoadOrder_ModTemplatesStandAfterEveryPack()
         {
-            SLPack rr = new SLPack(PACK);
+            // Added to the shipped pack; Unload drops it, so the next load reads it afresh.
+            SLPack rr = ((Dictionary<string, SLPack>)typeof(SL).GetField("folderPacks", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[PACK];
             rr.Add(new SL_Item { Target_ItemID = 8000011, Name = "RR Sigil" });
             rr.Add(new SL_StatusEffect { TargetStatusIdentifier = "Disoriented", Name = "RR Disoriented" });
             SLPack other = new SLPack("OtherPack");
@@ -34,7 +40,6 @@ namespace RunesRedone.Tests
             int mark = PluginFixture.Mark();
             try
             {
-                SL.AddPack(rr);
                 SL.AddPack(other);
                 SL.LoadPacks();
                 Assert.Equal("RR Sigil", Prefabs.GetItemPrefab(8000011).Name);
@@ -50,18 +55,16 @@ namespace RunesRedone.Tests
             }
         }
 
-        // The mod's pack found by its marker item, a new ID of the mod's that another pack also
-        // uses, the mod's pack alone, and no mod's pack.
+        // The shipped pack's folder renamed (found by its marker item), a new ID of the mod's that
+        // another pack also uses, and the folder holding no SideLoader folder (no mod's pack).
         [Theory]
-        [InlineData("marker", "    item 8000011 'RR Sigil' (also in OtherPack)", 8000011, "RR Sigil")]
-        [InlineData("collision", "    WARNING item -88003 'RR Marker' is a new item of RR's, and OtherPack uses the same ID - not re-applied", -88003, "Other Marker")]
-        [InlineData("alone", "[LoadOrder] no other pack overrides RR's items or statuses - nothing to re-apply.", 8000011, "RR Sigil")]
+        [InlineData("marker", "[LoadOrder] no other pack overrides RR's items or statuses - nothing to re-apply.", 8000011, "Other Sigil")]
+        [InlineData("collision", "    WARNING item -88003 'Runes Redone' is a new item of RR's, and OtherPack uses the same ID - not re-applied", -88003, "Other Marker")]
         [InlineData("absent", "[LoadOrder] RR's SideLoader pack not found - nothing re-applied.", 8000011, "Other Sigil")]
         public void LoadOrder_Branches(string setup, string line, int id, string name)
         {
-            SLPack rr = new SLPack(setup == "marker" ? "SomeFolder" : PACK);
-            rr.Add(new SL_Item { Target_ItemID = 8000011, New_ItemID = -88003, Name = "RR Marker" });
-            rr.Add(new SL_Item { Target_ItemID = 8000011, Name = "RR Sigil" });
+            string from = setup == "marker" ? PackFolder : Path.Combine(PackFolder, "SideLoader");
+            string to = setup == "marker" ? Path.Combine(System.AppContext.BaseDirectory, "SomeFolder") : from + ".off";
             SLPack other = new SLPack("OtherPack");
             other.Add(setup == "collision"
                 ? new SL_Item { Target_ItemID = 2000100, New_ItemID = -88003, Name = "Other Marker" }
@@ -69,15 +72,20 @@ namespace RunesRedone.Tests
             int mark = PluginFixture.Mark();
             try
             {
-                if (setup != "absent") SL.AddPack(rr);
-                if (setup != "alone") SL.AddPack(other);
+                if (setup != "collision")
+                {
+                    Directory.Move(from, to);
+                    SL.RemovePack(PACK);
+                }
+                SL.AddPack(other);
                 SL.LoadPacks();
                 Assert.Contains(line + "\n", PluginFixture.Log(mark));
                 Assert.Equal(name, Prefabs.GetItemPrefab(id).Name);
             }
             finally
             {
-                Unload(rr.Name, "OtherPack");
+                if (setup != "collision") Directory.Move(to, from);
+                Unload("SomeFolder", "OtherPack");
             }
         }
 
@@ -259,7 +267,7 @@ namespace RunesRedone.Tests
             FrameLoop.Tick();
         }
 
-        // Drops the test's packs, puts back the names they changed and the marker they made.
+        // Drops the test's packs and puts back the names they changed; the reload puts back the mod's marker.
         static void Unload(params string[] packs)
         {
             foreach (string pack in packs) SL.RemovePack(pack);
@@ -269,12 +277,6 @@ namespace RunesRedone.Tests
             SL.AddPack(restore);
             SL.LoadPacks();
             SL.RemovePack(restore.Name);
-            Item marker = Prefabs.GetItemPrefab(-88003);
-            if (marker)
-            {
-                Prefabs.ItemPrefabs.Remove(-88003);
-                Object.DestroyImmediate(marker.gameObject);
-            }
         }
     }
 }

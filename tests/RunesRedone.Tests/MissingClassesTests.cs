@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using RunicBarrier;
 using SideLoader;
-using SideLoader.Model;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -214,16 +213,9 @@ namespace RunesRedone.Tests
             return c;
         }
 
-        // SideLoader reloads the packs, with the bow's items in one of them.
+        // SideLoader reloads the packs, the mod's own with the bow's items.
         static string ReloadPacks()
         {
-            if (!Prefabs.GetItemPrefab(-88001))
-            {
-                SLPack pack = new SLPack("RunicBowTest");
-                pack.Add(new SL_Item { Target_ItemID = 2200000, New_ItemID = -88000, Name = "Runic Bow" });
-                pack.Add(new SL_Item { Target_ItemID = 5200001, New_ItemID = -88001, Name = "Runic Arrow" });
-                SL.AddPack(pack);
-            }
             int mark = PluginFixture.Mark();
             SL.LoadPacks();
             return PluginFixture.Log(mark);

@@ -273,7 +273,6 @@ namespace RunesRedone.Tests
         [Fact]
         public void ImbueMovesOntoTheBowsSkinAndTheBladesMesh()
         {
-            Register(2200000, -88000, "Runic Bow");
             Character owner = Spawn("Imbuer", 20f, 0f, 0f);
             Weapon bow = (Weapon)GameWorld.SpawnItem(-88000, owner.transform.position, owner);
             SkinnedMeshRenderer skin = bow.CurrentVisual.GetComponentInChildren<SkinnedMeshRenderer>(true);
@@ -294,7 +293,6 @@ namespace RunesRedone.Tests
                 }
                 Destroy(blade);
             }
-            Unregister(-88000);
             Destroy(bow, owner);
         }
 

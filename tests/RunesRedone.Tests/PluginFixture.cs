@@ -32,7 +32,11 @@ namespace RunesRedone.Tests
             GameWorld.LoadScene("TestScene");
             Player = GameWorld.SpawnCharacter("Player", Vector3.zero, true, false);
             FrameLoop.Tick();
+            StartLog = Log();
         }
+
+        /// <summary>The log of the start alone.</summary>
+        public static string StartLog { get; private set; }
 
         /// <summary>The log so far; pass a mark from <see cref="Mark"/> to read only what came after it.</summary>
         public static string Log(int from = 0) { lock (Captured) return Captured.ToString(from, Captured.Length - from); }

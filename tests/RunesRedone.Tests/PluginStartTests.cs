@@ -21,10 +21,12 @@ namespace RunesRedone.Tests
         [Fact]
         public void BarrierPluginStartsWithItsHookPatchesSoundsAndPackHooks()
         {
-            string log = PluginFixture.Log();
+            string log = PluginFixture.StartLog;
             Assert.Contains("[RunicBarrier 1.1.0] loaded, WARD model.", log);
             Assert.Contains("[RunicBarrier] OnReceiveHit hook installed.", log);
             Assert.Contains("[RunicBarrier] impact sounds: 4 in rotation", log);
+            // The shipped pack, alone: found, nothing to re-apply.
+            Assert.Contains("[LoadOrder] no other pack overrides RR's items or statuses - nothing to re-apply.", log);
 
             // The hit-point prefix plus the 14 patch classes (Blast.Shoot counts twice).
             string[] patched = Harmony.GetAllPatchedMethods()
@@ -43,7 +45,9 @@ namespace RunesRedone.Tests
         [Fact]
         public void BowPluginStartsWithItsSideLoaderHandlers()
         {
-            Assert.Contains("[Message:" + RunicBowPlugin.NAME + "] Runes Redone - Bow 1.1.0 loaded.", PluginFixture.Log());
+            string log = PluginFixture.StartLog;
+            Assert.Contains("[Message:" + RunicBowPlugin.NAME + "] Runes Redone - Bow 1.1.0 loaded.", log);
+            Assert.Contains("[RunicBow] packs loaded: bow -88000 'Runic Bow' shoots -88001 'Runic Arrow', loaded visual ready.", log);
             Assert.Contains("RunicBowManager.BeforePacksLoaded", Handlers("BeforePacksLoaded"));
             Assert.Contains("RunicBowManager.OnPacksLoaded", Handlers("OnPacksLoaded"));
             Assert.Contains("RunicBowManager.OnGameplayResumed", Handlers("OnGameplayResumedAfterLoading"));

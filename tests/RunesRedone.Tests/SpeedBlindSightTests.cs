@@ -225,7 +225,7 @@ namespace RunesRedone.Tests
         sealed class Range : IDisposable
         {
             public Character Owner, Hidden, Seen;
-            GameObject _wall, _bolt;
+            GameObject _wall;
 
             public Range(float z)
             {
@@ -236,39 +236,32 @@ namespace RunesRedone.Tests
                 _wall = new GameObject("Wall");
                 _wall.transform.position = p + new Vector3(2.5f, 0.9f, 0f);
                 _wall.AddComponent<BoxCollider>().size = new Vector3(0.5f, 4f, 4f);
-                _bolt = new GameObject("Bolt");
-                _bolt.AddComponent<Projectile>();
             }
 
-            // A shooter at the given path under the owner ("a/b": b under a).
-            public ShootProjectile Shooter(string path)
+            // The owner's copy of a content rune's shooter; its branch renamed, a plain one.
+            public ShootProjectile Shooter(int rune, string branch, string rename = null)
             {
-                Transform t = Owner.transform;
-                foreach (string n in path.Split('/'))
-                {
-                    GameObject go = new GameObject(n);
-                    go.transform.SetParent(t, false);
-                    t = go.transform;
-                }
-                ShootProjectile s = t.gameObject.AddComponent<ShootProjectile>();
-                s.BaseProjectile = _bolt.GetComponent<Projectile>();
-                return s;
+                Transform b = Owner.Inventory.SkillKnowledge.Learn(rune).transform.Find(branch);
+                if (rename != null) b.name = rename;
+                return b.GetComponentInChildren<ShootProjectile>();
             }
 
             public void Dispose()
             {
                 foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType<Projectile>())
-                    if (o.name.StartsWith("Bolt")) UnityEngine.Object.Destroy(((Component)o).gameObject);
+                    if (o.name.StartsWith("RuneBolt")) UnityEngine.Object.Destroy(((Component)o).gameObject);
                 Clear(Owner, Hidden, Seen, _wall.transform);
             }
         }
+
+        const int MISSILES = 8100220, ORBS = 8100230;
 
         [Fact]
         public void SightTargeting_RuneShooterDropsTargetsOutOfSight()
         {
             using (Range r = new Range(0f))
             {
-                ShootProjectile s = r.Shooter("RunicMissiles");
+                ShootProjectile s = r.Shooter(MISSILES, "RunicMissiles");
                 int mark = PluginFixture.Mark();
                 s.Affect(r.Owner);
                 Assert.Equal(new[] { r.Seen }, s.Targets);
@@ -277,13 +270,13 @@ namespace RunesRedone.Tests
         }
 
         [Theory]
-        [InlineData("RunicCursedOrbs/Orb", 1)]
-        [InlineData("Missiles", 2)]
-        public void SightTargeting_OnlyRuneShootersAreChecked(string path, int targets)
+        [InlineData(ORBS, "RunicCursedOrbs", null, 1)]
+        [InlineData(MISSILES, "RunicMissiles", "Missiles", 2)]
+        public void SightTargeting_OnlyRuneShootersAreChecked(int rune, string branch, string rename, int targets)
         {
             using (Range r = new Range(50f))
             {
-                ShootProjectile s = r.Shooter(path);
+                ShootProjectile s = r.Shooter(rune, branch, rename);
                 s.Affect(r.Owner);
                 Assert.Equal(targets, s.Targets.Count);
                 Assert.Contains(r.Seen, s.Targets);
@@ -295,13 +288,13 @@ namespace RunesRedone.Tests
         {
             using (Range r = new Range(100f))
             {
-                ShootProjectile rune = r.Shooter("RunicMissiles");
+                ShootProjectile rune = r.Shooter(MISSILES, "RunicMissiles");
                 rune.Targets = null;
                 Assert.Throws<NullReferenceException>(() => rune.Affect(r.Owner));
                 FieldInfo current = typeof(RunicBarrier.RunicBarrierPlugin).Assembly
                     .GetType("RunicBarrier.SightTargeting").GetField("Current", BindingFlags.Static | BindingFlags.NonPublic);
                 Assert.Null(current.GetValue(null));
-                ShootProjectile plain = r.Shooter("Plain");
+                ShootProjectile plain = r.Shooter(MISSILES, "RunicMissiles", "Plain");
                 plain.Affect(r.Owner);
                 Assert.Equal(2, plain.Targets.Count);
             }
