@@ -14,6 +14,8 @@ namespace SideLoader
         /// </summary>
         private static Dictionary<string, SLPack> folderPacks = new Dictionary<string, SLPack>();
 
+        private static readonly XmlSerializer ItemReader = new XmlSerializer(typeof(SL_Item));
+
         // The first touch of SL (a subscription included) hooks the game's loader, so every
         // subscriber hears each later end of loading.
         static SL()
@@ -79,7 +81,7 @@ namespace SideLoader
                 {
                     using (FileStream xml = File.OpenRead(file))
                     {
-                        pack.Add((SL_Item)new XmlSerializer(typeof(SL_Item)).Deserialize(xml));
+                        pack.Add((SL_Item)ItemReader.Deserialize(xml));
                     }
                 }
 
