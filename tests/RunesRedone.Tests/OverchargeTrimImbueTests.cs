@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -261,7 +260,7 @@ namespace RunesRedone.Tests
             pack.Add(new SL_Item { Target_ItemID = target, New_ItemID = id, Name = name });
             SL.AddPack(pack);
             SL.LoadPacks();
-            ((IDictionary)typeof(SL).GetField("folderPacks", Statics).GetValue(null)).Remove(pack.Name);
+            SL.RemovePack(pack.Name);
         }
 
         static void Unregister(int id)
