@@ -52,12 +52,11 @@ namespace RunicBarrier
             _installed = true;
 
             // When the packs have already loaded, Run is called at once rather than waiting for an
-            // event that has already fired. Once subscribed, Run runs again on every later
-            // OnPacksLoaded.
+            // event that has already fired. Either way it is subscribed, so Run runs again on every
+            // later OnPacksLoaded.
             if (SL.PacksLoaded)
             {
                 Run();
-                return;
             }
 
             SL.OnPacksLoaded += Run;

@@ -89,6 +89,7 @@ namespace RunicBarrier
 
         readonly Dictionary<int, UnityAction<UnityEngine.Object, DamageList>> _subs
             = new Dictionary<int, UnityAction<UnityEngine.Object, DamageList>>();
+        readonly Dictionary<int, Character> _subChars = new Dictionary<int, Character>();
         readonly Dictionary<int, Tier> _allyWard = new Dictionary<int, Tier>();
 
         internal enum Tier { None = 0, Normal = 1, Amplified = 2 }
@@ -202,14 +203,21 @@ namespace RunicBarrier
                     (UnityEngine.Object src, DamageList dmg) => OnHit(victim, src, dmg);
                 c.OnHitPreResistance += cb;
                 _subs.Add(id, cb);
+                _subChars[id] = c;
                 Log.LogMessage(Stamp() + " [RunicBarrier] watching " + Describe(c));
                 LogHurtbox(c);
             }
             List<int> gone = new List<int>();
             foreach (int id in _subs.Keys) if (!live.Contains(id)) gone.Add(id);
-            // Ids that are no longer live are dropped from the dictionary, so a returning
-            // character is subscribed afresh.
-            foreach (int id in gone) _subs.Remove(id);
+            // Ids that are no longer live are dropped from the dictionary and their handler is taken
+            // off the character, so a returning character is subscribed afresh, once.
+            foreach (int id in gone)
+            {
+                Character old;
+                if (_subChars.TryGetValue(id, out old)) old.OnHitPreResistance -= _subs[id];
+                _subChars.Remove(id);
+                _subs.Remove(id);
+            }
         }
 
         internal static Tier TierOf(Character c)

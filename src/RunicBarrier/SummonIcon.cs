@@ -29,7 +29,7 @@ namespace RunicBarrier
 
             // Runs at once when the packs have already loaded, and again on every later load.
             if (SL.PacksLoaded) { Run(); }
-            else { SL.OnPacksLoaded += Run; }
+            SL.OnPacksLoaded += Run;
         }
 
         private static void Run()

@@ -171,12 +171,16 @@ namespace RunesRedone.Tests
         }
 
         // An ally's hit while their ward is up gets the cue and passes whole; a second hit in the same frame
-        // gets no second cue; the scan watches players once and never AI.
+        // gets no second cue; the scan watches players once, also when they leave the list and come back, and never AI.
         [Fact]
         public void AllyGetsCueOnlyAndOneCueAFrame()
         {
             Character ally = Spawn("WardAlly", 3f, false), ai = Spawn("WardBandit", 6f, true);
             FrameLoop.Run(4.2f);
+            CharacterManager.Instance.Characters.Remove(ally.UID.Value);
+            FrameLoop.Run(2.1f);
+            CharacterManager.Instance.Characters.Add(ally.UID.Value, ally);
+            FrameLoop.Run(2.1f);
             Assert.Single(ally.OnHitPreResistance.GetInvocationList());
             Assert.Null(ai.OnHitPreResistance);
 
