@@ -131,7 +131,7 @@ namespace RunicBarrier
             return _manaField != null;
         }
 
-        static string Stamp() { return System.DateTime.Now.ToString("HH:mm:ss.fff"); }
+        static string Stamp() { return DateTime.Now.ToString("HH:mm:ss.fff"); }
 
         internal void Awake()
         {
@@ -196,11 +196,10 @@ namespace RunicBarrier
 
                 // One handler per instance id. An id already present is not subscribed again.
                 if (_subs.ContainsKey(id)) continue;
-                Character victim = c;
-                // The victim is captured per iteration, so each handler is bound to its own
-                // character.
+                // The foreach variable is fresh on each iteration, so each handler is bound to its
+                // own character.
                 UnityAction<UnityEngine.Object, DamageList> cb =
-                    (UnityEngine.Object src, DamageList dmg) => OnHit(victim, src, dmg);
+                    (UnityEngine.Object src, DamageList dmg) => OnHit(c, src, dmg);
                 c.OnHitPreResistance += cb;
                 _subs.Add(id, cb);
                 _subChars[id] = c;
@@ -534,11 +533,11 @@ namespace RunicBarrier
                     collapse = true;
                 }
                 float costPaid = finalCost * mScale;            // consumption actually taken this hit
-                float managedBileBase = mShare * mScale;
-                float slipBillBase = mShare * (1f - mScale);
+                float paidManaShare = mShare * mScale;
+                float unpaidManaShare = mShare * (1f - mScale);
                 // Example: with the 0.6/0.6 split and mScale 0.25, healthFactor is 0.6 + 0.6 *
                 // 0.75 = 1.05 of each entry. With mScale 1 it is the plain health share.
-                float healthFactor = hShare + slipBillBase;     // the unpaid share falls back to health
+                float healthFactor = hShare + unpaidManaShare;     // the unpaid share falls back to health
 
                 // Every entry is scaled to what falls to health; an emptied entry leaves the list.
                 List<DamageType> emptied = new List<DamageType>();
@@ -566,14 +565,14 @@ namespace RunicBarrier
                 if (DIAG) StartCoroutine(ReportOwnHealth(victim, healthBefore, _hits));
 
                 // ARMED here, consumed by OnReceiveHitPrefix, which carries the hit point.
-                _awaitingPointFrame = UnityEngine.Time.frameCount;
+                _awaitingPointFrame = Time.frameCount;
                 _awaitingPointHit = _hits;
                 _awaitingPointSrc = srcName;
 
                 // SAME-FRAME link to the OnReceiveHit that follows this split.
-                AbsorbFrame = UnityEngine.Time.frameCount;
+                AbsorbFrame = Time.frameCount;
                 AbsorbVictimId = victim.GetInstanceID();   // which OnReceiveHit this split belongs to
-                AbsorbTook = raw * managedBileBase;        // the share of this hit paid with mana
+                AbsorbTook = raw * paidManaShare;        // the share of this hit paid with mana
                 // Collapse runs after the mana write and the same-frame link are set, so the hit
                 // point and cue still fire for the collapsing hit.
                 if (collapse) Collapse(victim);
@@ -581,11 +580,11 @@ namespace RunicBarrier
                 Log.LogMessage(Stamp() + " [RunicBarrier] " + (collapse ? "SPLIT+COLLAPSE #" : "SPLIT #") + _hits.ToString()
                     + " src=" + srcName + " tier=" + tier.ToString()
                     + " (" + hShare.ToString("0.##") + "/" + mShare.ToString("0.##") + " = " + (hShare + mShare).ToString("0.##") + "x raw)"
-                    + " | raw=" + raw.ToString("F2") + " -> health=" + (raw * healthFactor).ToString("F2") + " mana=" + (raw * managedBileBase).ToString("F2") + " negated=" + (raw * mShareNeg).ToString("F2")
+                    + " | raw=" + raw.ToString("F2") + " -> health=" + (raw * healthFactor).ToString("F2") + " mana=" + (raw * paidManaShare).ToString("F2") + " negated=" + (raw * mShareNeg).ToString("F2")
                     + " | cost=" + finalCost.ToString("F2") + " (flat -" + flatUsed.ToString("F2") + (finalCost <= 0.001f ? ", FREE" : "") + ") spent=" + costPaid.ToString("F2") + (finalCost < billedBase - 0.01f ? " (reduced from " + billedBase.ToString("F2") + ")" : "")
                     + " | mana " + mana.ToString("F2") + " -> " + victim.Stats.CurrentMana.ToString("F2")
                     + " | " + entries + " | list now=" + dmg.TotalDamage.ToString("F2")
-                    + (collapse ? " | WARD DOWN, " + (raw * slipBillBase).ToString("F2") + " fell back to Health" : "")
+                    + (collapse ? " | WARD DOWN, " + (raw * unpaidManaShare).ToString("F2") + " fell back to Health" : "")
                     + " | totals mana=" + _manaSpent.ToString("F1") + " healthShare=" + _healthLet.ToString("F1")
                     + " negated=" + _negated.ToString("F1"));
             }
@@ -708,7 +707,7 @@ namespace RunicBarrier
                 if (__instance.IsAI) return;
 
                 // The local player's hit in the same frame as its split.
-                bool local = __instance.IsLocalPlayer && UnityEngine.Time.frameCount == AbsorbFrame
+                bool local = __instance.IsLocalPlayer && Time.frameCount == AbsorbFrame
                              && __instance.GetInstanceID() == AbsorbVictimId;
                 // Another player's hit while their ward is up: cue only, no split on this client.
                 bool allyShielded = !__instance.IsLocalPlayer && WardIsUp(__instance);
@@ -724,13 +723,13 @@ namespace RunicBarrier
                     if (local)
                         _awaitingPointFrame = -1;   // this split did receive its hit point
                     // One cue per frame.
-                    if (UnityEngine.Time.frameCount == _cueFrame)
+                    if (Time.frameCount == _cueFrame)
                     {
                         fired = "(suppressed, same frame)";
                     }
                     else
                     {
-                        _cueFrame = UnityEngine.Time.frameCount;
+                        _cueFrame = Time.frameCount;
                         GameObject cueGo = Spark.CreateCue(__instance, _hitPoint, _hitDir, CUE_HOLD_SECONDS);
                         // The sound follows the cue's transform, so it plays where the spark is
                         // placed.
@@ -816,7 +815,7 @@ namespace RunicBarrier
                 if (CharacterManager.Instance == null) break;
                 foreach (Character c in CharacterManager.Instance.Characters.Values)
                     if (c != null && c.GetInstanceID() == kv.Key)
-                        c.OnHitPreResistance = (UnityAction<UnityEngine.Object, DamageList>)Delegate.Remove(c.OnHitPreResistance, kv.Value);
+                        c.OnHitPreResistance -= kv.Value;
             }
             _subs.Clear();
             if (_harmony != null) { try { _harmony.UnpatchSelf(); } catch (Exception) { } _harmony = null; }

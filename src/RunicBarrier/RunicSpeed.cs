@@ -1,5 +1,4 @@
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 
@@ -33,7 +32,7 @@ namespace RunicBarrier
         internal static bool Has(Character c)
         {
             StatusEffectManager m = c.StatusEffectMngr;
-            return (bool) m && (m.HasStatusEffect(BASIC) || m.HasStatusEffect(AMPLIFIED));
+            return m && (m.HasStatusEffect(BASIC) || m.HasStatusEffect(AMPLIFIED));
         }
 
         internal static bool Moving(Character c)
@@ -43,16 +42,15 @@ namespace RunicBarrier
 
         internal static float SprintNoise(Character c)
         {
-            // 110.4 equals NOISE_PER_MAGNITUDE × SPRINT_MAGNITUDE (16 × 6.9), scaled by the
-            // character's detectability multiplier.
-            return 110.4f * c.DetectabilityMult;
+            // The sprint's noise, scaled by the character's detectability multiplier.
+            return NOISE_PER_MAGNITUDE * SPRINT_MAGNITUDE * c.DetectabilityMult;
         }
 
         internal static float SprintVisual(Character c)
         {
-            // 13.8 equals VISUAL_PER_MAGNITUDE × SPRINT_MAGNITUDE (2 × 6.9). With a base of 10 and
+            // VISUAL_PER_MAGNITUDE × SPRINT_MAGNITUDE is 2 × 6.9 = 13.8. With a base of 10 and
             // a multiplier of 1, the result is 10 + 13.8 + 61 = 84.8.
-            return (c.VisualDetectabilityBase + 13.8f + VISUAL_LIGHT) * c.DetectabilityMult;
+            return (c.VisualDetectabilityBase + VISUAL_PER_MAGNITUDE * SPRINT_MAGNITUDE + VISUAL_LIGHT) * c.DetectabilityMult;
         }
 
         // Mana spent per second of sprinting, and the share of it that is burnt.

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 
@@ -121,9 +119,9 @@ namespace RunicBarrier
             // A trap counts only if it has the tier's ID, isn't pending destruction and was placed
             // by this character.
             return trap
-                && ((Item) trap).ItemID == trapID
+                && trap.ItemID == trapID
                 && !trap.IsActivatingAndPendingDestroy
-                && ((EffectSynchronizer) trap).SourceCharacter == c;
+                && trap.SourceCharacter == c;
         }
 
         private static DeployableTrap FindTrap(Character c, int trapID)
@@ -142,7 +140,7 @@ namespace RunicBarrier
         private static void Sweep(CharacterManager cm)
         {
             // Traps the players' Fal Rune summons currently hold are kept.
-            HashSet<Transform> using_ = new HashSet<Transform>();
+            HashSet<Transform> held = new HashSet<Transform>();
 
             foreach (Character c in cm.Characters.Values)
             {
@@ -166,7 +164,7 @@ namespace RunicBarrier
                         {
                             if (t)
                             {
-                                using_.Add(t);
+                                held.Add(t);
                             }
                         }
                     }
@@ -183,24 +181,24 @@ namespace RunicBarrier
                     continue;
                 }
 
-                if (((Item) trap).ItemID != BASIC_ID && ((Item) trap).ItemID != AMPLIFIED_ID)
+                if (trap.ItemID != BASIC_ID && trap.ItemID != AMPLIFIED_ID)
                 {
                     continue;
                 }
 
                 // Traps already going off, and traps a Fal Rune summon lists as last summoned, are
                 // kept.
-                if (trap.IsActivatingAndPendingDestroy || using_.Contains(trap.transform))
+                if (trap.IsActivatingAndPendingDestroy || held.Contains(trap.transform))
                 {
                     continue;
                 }
 
-                if (!_swept.Add(((Item) trap).UID))
+                if (!_swept.Add(trap.UID))
                 {
                     continue; // Already queued by an earlier sweep.
                 }
 
-                doomed.Add(((Item) trap).UID);
+                doomed.Add(trap.UID);
             }
 
             for (int i = 0; i < doomed.Count; i++)
