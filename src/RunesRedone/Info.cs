@@ -1,5 +1,3 @@
-using BepInEx;
-
 namespace RunesRedone
 {
     /// <summary>

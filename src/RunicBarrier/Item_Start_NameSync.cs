@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using UnityEngine;
 
 namespace RunicBarrier
 {
@@ -51,13 +50,13 @@ namespace RunicBarrier
 
                 // A name already changed away from the raw form is left alone, and so is one where
                 // both forms already match.
-                if (((UnityEngine.Object)__instance).name != oldName
+                if (__instance.name != oldName
                     || oldName == newName)
                 {
                     return;
                 }
 
-                ((UnityEngine.Object)__instance).name = newName;
+                __instance.name = newName;
 
                 // Capped so a busy log is not swamped.
                 if (_logged < LOG_LIMIT)

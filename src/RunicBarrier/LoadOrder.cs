@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using SideLoader;
 using SideLoader.Model;
-using UnityEngine;
 
 namespace RunicBarrier
 {

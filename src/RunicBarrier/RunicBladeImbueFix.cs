@@ -1,11 +1,6 @@
 using System;
-using System.Linq;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using SideLoader;
 
 namespace RunicBarrier
 {

@@ -1,9 +1,5 @@
 using System;
 using HarmonyLib;
-using BepInEx;
-using BepInEx.Logging;
-using UnityEngine;
-using System.Reflection.Emit;
 
 namespace RunicBarrier
 {
@@ -25,7 +21,7 @@ namespace RunicBarrier
 
             try
             {
-                if (!(bool) _affectedCharacter || !(bool) _affectedCharacter.Inventory
+                if (!_affectedCharacter || !_affectedCharacter.Inventory
                     || _affectedCharacter.Inventory.SkillKnowledge == null)
                 {
                     return;

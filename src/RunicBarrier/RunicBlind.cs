@@ -1,13 +1,5 @@
-using System;
-using System.Linq;
 using System.Collections.Generic;
-using System.Reflection.Emit;
-using System.Collections;
-using BepInEx;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
-using SideLoader;
 
 namespace RunicBarrier
 {
@@ -98,7 +90,7 @@ namespace RunicBarrier
                     // the instant chance and as the buildup weight.
                     float ratio = Mathf.Clamp01(light.CheckPosition(target.CenterPosition) / brightness);
                     if (ratio <= 0f) { continue; }
-                    if (fresh && UnityEngine.Random.value < ratio)
+                    if (fresh && Random.value < ratio)
                     {
                         target.StatusEffectMngr.AddStatusEffect(_prefab, c);
                         RunicBarrierPlugin.Log.LogMessage($"[RunicBlind] {target.Name} blinded as {c.Name}'s lantern rose (chance {ratio * 100f:F0}%)");

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace RunicBarrier
 {
     // Marker on the RunicFlash blast that gets the custom shoot handling.
-    public class RunicFlameMark : UnityEngine.MonoBehaviour { }
+    public class RunicFlameMark : MonoBehaviour { }
 
     // Runs the custom shoot handling on marked blasts, for both Shoot overloads:
     //   (Vector3,Vector3,float)
@@ -15,7 +15,7 @@ namespace RunicBarrier
     [HarmonyPatch]
     public class Blast_Shoot_RunicFlame
     {
-        public static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        public static IEnumerable<MethodBase> TargetMethods()
         {
             // Each overload is resolved by exact parameter types; a null result here means that
             // overload was not found.

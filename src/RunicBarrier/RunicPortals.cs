@@ -176,7 +176,7 @@ namespace RunicBarrier
             if (room == null) return;
             Hashtable ht = new Hashtable();
             // A null value deletes the key from the room's custom properties.
-            ht[ShareKey(c, colour)] = at.HasValue ? (object)at.Value : null;   // null removes it
+            ht[ShareKey(c, colour)] = at.HasValue ? at.Value : null;   // null removes it
             room.SetCustomProperties(ht);
         }
 
@@ -219,7 +219,7 @@ namespace RunicBarrier
             Room room = PhotonNetwork.room;
             if (room == null || room.CustomProperties == null) return null;
             object v = room.CustomProperties[ShareKey(c, colour)];
-            return v is Vector3 ? (Vector3?)(Vector3)v : null;
+            return v is Vector3 ? (Vector3)v : null;
         }
 
         // Puts a portal where its caster shared it, or moves it there.
@@ -1162,7 +1162,7 @@ namespace RunicBarrier
             {
                 if (part == template.transform) continue;
                 report += "\n    kept " + part.name + " ["
-                          + string.Join(",", Array.ConvertAll<Component, string>(part.GetComponents<Component>(), x => x.GetType().Name)) + "]";
+                          + string.Join(",", Array.ConvertAll(part.GetComponents<Component>(), x => x.GetType().Name)) + "]";
             }
 
             report += ReadColours(template);

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using HarmonyLib;
 using SideLoader;
 
@@ -139,7 +135,7 @@ namespace RunicBarrier
         // Called from the `DeployableTrap.StartInit` patch and from the sweep.
         internal static void Register(DeployableTrap trap)
         {
-            if (!trap || Array.IndexOf(Traps, ((Item) trap).ItemID) < 0)
+            if (!trap || Array.IndexOf(Traps, trap.ItemID) < 0)
             {
                 return;
             }
@@ -207,7 +203,7 @@ namespace RunicBarrier
         // Copies the decoy's alpha onto the sparkles; an alpha that stalls below 1 is restored.
         private static void Follow(Tracked t)
         {
-            ItemVisual visual = ((Item) t.Trap).CurrentVisual;
+            ItemVisual visual = t.Trap.CurrentVisual;
             if (!visual)
             {
                 return;

@@ -21,7 +21,7 @@ namespace RunicBarrier
         {
             try
             {
-                Character owner = ((Effect) __instance).OwnerCharacter;
+                Character owner = __instance.OwnerCharacter;
                 if (!owner)
                 {
                     return;
@@ -31,7 +31,7 @@ namespace RunicBarrier
                 WeaponLoadoutItem loadout = weapon ? weapon.Loadout as WeaponLoadoutItem : null;
 
                 // Nothing to prepare, or a loaded visual already there.
-                if (!loadout || (bool) LoadedVisual(loadout))
+                if (!loadout || LoadedVisual(loadout))
                 {
                     return;
                 }
@@ -44,7 +44,7 @@ namespace RunicBarrier
                     Ammunition ammo = owner.Inventory.GetEquippedAmmunition();
                     if (ammo)
                     {
-                        itemID = ((Item) ammo).ItemID;
+                        itemID = ammo.ItemID;
                     }
                 }
 
@@ -65,7 +65,7 @@ namespace RunicBarrier
                 // came from the equipped ammunition.
                 LoadedItemID(loadout) = itemID;
 
-                Note("gave " + owner.Name + "'s " + ((Item) weapon).Name
+                Note("gave " + owner.Name + "'s " + weapon.Name
                     + " its loaded arrow visual (" + itemID + ") before the shot - this client's copy had none yet");
             }
             catch (Exception e)
@@ -76,11 +76,11 @@ namespace RunicBarrier
 
         // A NullReferenceException from the arrow visual is swallowed and noted, so the rest
         // of the shot's effects still run; any other exception passes through.
-        private static System.Exception Finalizer(System.Exception __exception, ShootProjectileAmmoVisuals __instance)
+        private static Exception Finalizer(Exception __exception, ShootProjectileAmmoVisuals __instance)
         {
             if (__exception is NullReferenceException)
             {
-                Character owner = __instance ? ((Effect) __instance).OwnerCharacter : null;
+                Character owner = __instance ? __instance.OwnerCharacter : null;
                 Note("arrow visual skipped for "
                     + (owner ? owner.Name : "?") + " (" + __exception.Message + ") - the rest of the shot's effects still run");
                 // Returning null swallows the exception.

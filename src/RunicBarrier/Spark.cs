@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using HarmonyLib;
 using SideLoader;
 using UnityEngine;
@@ -123,7 +124,7 @@ namespace RunicBarrier
                     + " at " + host.transform.position.ToString("F1")
                     + (Projectile_Shoot_KeepAlive.LastDrift.Length > 0 ? " " + Projectile_Shoot_KeepAlive.LastDrift : " drift=(postfix did not run)");
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 RunicBarrierPlugin.Log.LogError("[RunicBarrier] spark failed: " + e);
                 return "(threw)";
@@ -200,7 +201,7 @@ namespace RunicBarrier
     {
         internal static bool SparkPending;
 
-        internal static UnityEngine.Vector3 PendingPoint;
+        internal static Vector3 PendingPoint;
 
         internal static Transform PendingCue;
 
@@ -210,8 +211,8 @@ namespace RunicBarrier
 
         internal static string LastDrift = "";
 
-        private static readonly System.Collections.Generic.HashSet<string> Described
-            = new System.Collections.Generic.HashSet<string>();
+        private static readonly HashSet<string> Described
+            = new HashSet<string>();
 
         private static readonly AccessTools.FieldRef<Projectile, bool> FirstUpdate =
             AccessTools.FieldRefAccess<Projectile, bool>("m_firstUpdate");
@@ -509,7 +510,7 @@ namespace RunicBarrier
             // last was.
             if (!Cue)
             {
-                UnityEngine.Object.Destroy(this);
+                Destroy(this);
                 return;
             }
 

@@ -1,6 +1,5 @@
 using System;
 using SideLoader;
-using UnityEngine;
 
 namespace RunicBarrier
 {

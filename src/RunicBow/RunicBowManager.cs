@@ -1,5 +1,4 @@
 using System;
-using UnityEngine;
 
 namespace RunicBow
 {
@@ -97,11 +96,11 @@ namespace RunicBow
                         continue;
                     }
                     Ammunition ammo = c.Inventory.GetEquippedAmmunition();
-                    if (!ammo || ((Item) ammo).ItemID != ARROW_ID)
+                    if (!ammo || ammo.ItemID != ARROW_ID)
                     {
                         continue;
                     }
-                    ItemManager.Instance.DestroyItem(((Item) ammo).UID);
+                    ItemManager.Instance.DestroyItem(ammo.UID);
                     taken++;
                     RunicBowPlugin.Log.LogMessage("[RunicBow] took the Runic Arrows back from " + c.Name + " - no player owns them.");
                 }

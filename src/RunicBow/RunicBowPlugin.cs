@@ -1,10 +1,8 @@
 using System;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using SideLoader;
-using UnityEngine;
 
 namespace RunicBow
 {
